@@ -1,0 +1,86 @@
+// Replacement for WinSCP's .NET assembly (WinSCPnet.dll), which NuGet does not serve and which drives
+// WinSCP.exe, a Windows program. Only the members that MyUPSMonitor's executeSSH uses are here; the
+// work is done for real over SSH by NuGet's SSH.NET: password login on port 22, one command per call.
+using System;
+using Renci.SshNet;
+
+namespace WinSCP
+{
+    public enum Protocol
+    {
+        Sftp,
+        Scp
+    }
+
+    public sealed class SessionOptions
+    {
+        public Protocol Protocol { get; set; }
+        public string HostName { get; set; }
+        public string UserName { get; set; }
+        public string Password { get; set; }
+        public bool GiveUpSecurityAndAcceptAnySshHostKey { get; set; }
+    }
+
+    public sealed class CommandExecutionResult
+    {
+        public bool IsSuccess { get; internal set; }
+        public string Output { get; internal set; }
+        public string ErrorOutput { get; internal set; }
+    }
+
+    public sealed class Session : IDisposable
+    {
+        private SshClient client;
+
+        public void Open(SessionOptions sessionOptions)
+        {
+            client = new SshClient(sessionOptions.HostName, 22, sessionOptions.UserName, sessionOptions.Password);
+            if (!sessionOptions.GiveUpSecurityAndAcceptAnySshHostKey)
+            {
+                // WinSCP refuses a host key it was not given; this replacement keeps no list of known keys.
+                client.HostKeyReceived += (sender, e) => e.CanTrust = false;
+            }
+            client.Connect();
+        }
+
+        public CommandExecutionResult ExecuteCommand(string command)
+        {
+            if (client == null || !client.IsConnected)
+            {
+                throw new InvalidOperationException("Session is not opened");
+            }
+            using (SshCommand sshCommand = client.CreateCommand(command))
+            {
+                sshCommand.Execute();
+                return new CommandExecutionResult
+                {
+                    IsSuccess = sshCommand.ExitStatus == 0,
+                    Output = TrimLastLineBreak(sshCommand.Result),
+                    ErrorOutput = TrimLastLineBreak(sshCommand.Error)
+                };
+            }
+        }
+
+        private static string TrimLastLineBreak(string text)
+        {
+            if (text.EndsWith("\n"))
+            {
+                text = text.Substring(0, text.Length - 1);
+            }
+            if (text.EndsWith("\r"))
+            {
+                text = text.Substring(0, text.Length - 1);
+            }
+            return text;
+        }
+
+        public void Dispose()
+        {
+            if (client != null)
+            {
+                client.Dispose();
+                client = null;
+            }
+        }
+    }
+}
