@@ -1,6 +1,6 @@
 #!/bin/bash
 # Stand-in for a remote Linux host reached over SSH: Debian's openssh-server on this machine and one
-# plain account (never root) whose ifconfig, shutdown and uname are the small scripts in bin/ beside
+# plain account (never root) whose ifconfig, shutdown and uname are the small scripts in commands/ beside
 # this file, found first on its PATH for SSH commands. The host's state (address, mask, MAC, up or
 # down) is the file host.state in that account's home.
 # Usage (as root): setup.sh [user] [password] [ip] [mask] [mac]
@@ -13,7 +13,7 @@ id "$user" >/dev/null 2>&1 || useradd --create-home --shell /bin/bash "$user"
 echo "$user:$password" | chpasswd
 home=$(getent passwd "$user" | cut -d: -f6)
 install -d -o root -g root -m 755 "$home/hostbin"
-install -o root -g root -m 755 "$here"/bin/* "$home/hostbin/"
+install -o root -g root -m 755 "$here"/commands/* "$home/hostbin/"
 cat > "$home/host.state" <<STATE
 ip=${3:-127.0.0.1}
 mask=${4:-255.255.255.255}
