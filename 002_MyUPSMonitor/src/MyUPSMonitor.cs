@@ -363,7 +363,7 @@ namespace MyUPSMonitor
                 try
                 {
                     myDLLPath = ((string)myUPSReg.GetValue("DLLPath"));
-                    myTimeFactor = ((uint)myUPSReg.GetValue("TimeFactor"));
+                    myTimeFactor = ((uint)(int)myUPSReg.GetValue("TimeFactor"));
                     OnLine = (int)myUPSReg.GetValue("RefreshOnLine");
                     OffLine = (int)myUPSReg.GetValue("RefreshOffLine");
                 }
