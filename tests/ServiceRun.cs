@@ -20,12 +20,14 @@ namespace MyUPSMonitor.Tests
     sealed class ServiceRun : IDisposable
     {
         public static readonly string RegistryRoot = Path.Combine(Path.GetTempPath(), "ups-tests-registry-" + Process.GetCurrentProcess().Id);
+        public static readonly string WmiHosts = Path.Combine(Path.GetTempPath(), "ups-tests-wmi-hosts-" + Process.GetCurrentProcess().Id);
         static readonly string binDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
 
         static ServiceRun()
         {
             // Mono reads MONO_REGISTRY_PATH on the first registry access of this process.
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryRoot);
+            Directory.CreateDirectory(WmiHosts);
         }
 
         readonly string folder = Path.Combine(Path.GetTempPath(), "ups-service-" + Guid.NewGuid().ToString("N"));
@@ -36,6 +38,7 @@ namespace MyUPSMonitor.Tests
             Directory.CreateDirectory(Path.Combine(folder, "eventlog"));
             ProcessStartInfo start = new ProcessStartInfo("mono-service", $"-l:\"{folder}/service.lock\" \"{binDir}MyUPSMonitor.exe\"") { UseShellExecute = false };
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryRoot;
+            start.EnvironmentVariables["WMI_STANDIN_HOSTS"] = WmiHosts;
             start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + folder + "/eventlog";
             Process.Start(start).WaitForExit();
             WaitFor(() => File.Exists(folder + "/service.lock") && File.ReadAllText(folder + "/service.lock").Trim().Length > 0, 10);
