@@ -420,6 +420,7 @@ namespace SmartUPSHelperApp
             this.cbClass.Name = "cbClass";
             this.cbClass.Size = new System.Drawing.Size(208, 21);
             this.cbClass.TabIndex = 13;
+            this.cbClass.SelectedIndexChanged += new System.EventHandler(this.cbClass_SelectedIndexChanged);
             // 
             // cbAgentList
             // 

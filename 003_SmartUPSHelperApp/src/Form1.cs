@@ -63,7 +63,7 @@ namespace SmartUPSHelperApp
             {
                 String cName = sr.GetDirectoryEntry().Name;
 
-                if (cName.StartsWith("CN=")) cName = cName.Remove(0, 3);
+                if (cName.StartsWith("CN=", StringComparison.OrdinalIgnoreCase)) cName = cName.Remove(0, 3);
 
                 cbServers.Items.Add(cName.ToLower());
             }
@@ -135,7 +135,7 @@ namespace SmartUPSHelperApp
             //DllPath ist filled with the \\ComputerName\C$\UPSHelperAgent\.........
             try
             {
-                agentAssambly = System.Reflection.Assembly.LoadFile(@"\\" + actServer +
+                agentAssambly = System.Reflection.Assembly.LoadFile(localAgent ? tbDLL.Text : @"\\" + actServer +
                     @"\" + tbDLL.Text.Replace(@":", "$"));
                 foreach (Type myType in agentAssambly.GetTypes())
                 {
@@ -145,26 +145,46 @@ namespace SmartUPSHelperApp
 
                 if (cbClass.Items.Contains((string)myAPCAgentReg.GetValue("AgentClass"))) cbClass.Text = (string)myAPCAgentReg.GetValue("AgentClass");
 
-                thisAgent = agentAssambly.GetType(cbClass.Text);
-
-                foreach (MethodInfo myMeth in thisAgent.GetMethods())
-                {
-                    cbfgmr.Items.Add(myMeth.Name);
-                    cbfgs.Items.Add(myMeth.Name);
-                    cbfiob.Items.Add(myMeth.Name);
-                }
-
-                if (cbfgmr.Items.Count > 0) cbfgmr.SelectedIndex = 0;
-                if (cbfgs.Items.Count > 0) cbfgs.SelectedIndex = 0;
-                if (cbfiob.Items.Count > 0) cbfiob.SelectedIndex = 0;
-
-                if (cbfgmr.Items.Contains((string)myAPCAgentReg.GetValue("GetRemainingFunction"))) cbfgmr.Text = (string)myAPCAgentReg.GetValue("GetRemainingFunction");
-                if (cbfgs.Items.Contains((string)myAPCAgentReg.GetValue("GetStatusFunction"))) cbfgs.Text=(string)myAPCAgentReg.GetValue("GetStatusFunction");
-                if (cbfiob.Items.Contains((string)myAPCAgentReg.GetValue("IsOnBatteryFunction"))) cbfiob.Text = (string)myAPCAgentReg.GetValue("IsOnBatteryFunction");
-
+                fillFunctions();
             } catch {};
 
             updateReg = true;
+        }
+
+        private void cbClass_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            Boolean tmpUpdRegValue = updateReg;
+
+            updateReg = false;
+            try
+            {
+                fillFunctions();
+            } catch {};
+            updateReg = tmpUpdRegValue;
+        }
+
+        private void fillFunctions()
+        {
+            cbfgmr.Items.Clear();
+            cbfgs.Items.Clear();
+            cbfiob.Items.Clear();
+
+            thisAgent = agentAssambly.GetType(cbClass.Text);
+
+            foreach (MethodInfo myMeth in thisAgent.GetMethods())
+            {
+                cbfgmr.Items.Add(myMeth.Name);
+                cbfgs.Items.Add(myMeth.Name);
+                cbfiob.Items.Add(myMeth.Name);
+            }
+
+            if (cbfgmr.Items.Count > 0) cbfgmr.SelectedIndex = 0;
+            if (cbfgs.Items.Count > 0) cbfgs.SelectedIndex = 0;
+            if (cbfiob.Items.Count > 0) cbfiob.SelectedIndex = 0;
+
+            if (cbfgmr.Items.Contains((string)myAPCAgentReg.GetValue("GetRemainingFunction"))) cbfgmr.Text = (string)myAPCAgentReg.GetValue("GetRemainingFunction");
+            if (cbfgs.Items.Contains((string)myAPCAgentReg.GetValue("GetStatusFunction"))) cbfgs.Text=(string)myAPCAgentReg.GetValue("GetStatusFunction");
+            if (cbfiob.Items.Contains((string)myAPCAgentReg.GetValue("IsOnBatteryFunction"))) cbfiob.Text = (string)myAPCAgentReg.GetValue("IsOnBatteryFunction");
         }
         private byte[] encryptPassword(string clearText)
         {
@@ -307,7 +327,7 @@ namespace SmartUPSHelperApp
                         }
                         if (!String.IsNullOrEmpty((string)myRow.Cells[5].Value))
                         {
-                            actValue.SetValue("Hostname", (string)myRow.Cells[5].Value);
+                            actValue.SetValue("HostName", (string)myRow.Cells[5].Value);
                         }
                         if (!String.IsNullOrEmpty((string)myRow.Cells[6].Value))
                         {
@@ -530,7 +550,7 @@ namespace SmartUPSHelperApp
             {
 
 
-                if (myAPCAgentReg.Name != @"HKEY_LOCAL_MACHINE\SOFTWARE\MyUPSMonitor\Agents\" + myNameStr)
+                if (!String.Equals(myAPCAgentReg.Name, @"HKEY_LOCAL_MACHINE\SOFTWARE\MyUPSMonitor\Agents\" + myNameStr, StringComparison.OrdinalIgnoreCase))
                 {
                     myAPCAgentReg = RenameSubKey(myAPCAgentReg, myNameStr);
                 }
@@ -748,7 +768,8 @@ namespace SmartUPSHelperApp
             {
                 if (updateAgent)
                 {
-                    myRemoteRootKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, cbServers.Text);
+                    myRemoteRootKey = cbServers.Text.ToLower() == Dns.GetHostName().ToLower() ? Registry.LocalMachine :
+                        RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, cbServers.Text);
                     actServer = cbServers.Text.ToLower();
                     if (actServer.ToLower() == Dns.GetHostName().ToLower())
                     {
