@@ -55,7 +55,7 @@ namespace MyUPSMonitor.Tests
                 {
                     ServiceRun.NewAction(second, "linux1", ("Type", "Unix-Linux"), ("Down", 5), ("Up", 20), ("TimeOut", 30),
                         ("HostName", "localhost"), ("UserID", "upstest"), ("Password", "host-pw"));
-                    RecurseCopy(Registry.LocalMachine.OpenSubKey(Agents + "ups1"), second, "TimeFactor", 2500);
+                    CopyValues(Registry.LocalMachine.OpenSubKey(Agents + "ups1"), second, "TimeFactor", 2500);
                 }
 
                 Form1 form = Open();
@@ -80,7 +80,7 @@ namespace MyUPSMonitor.Tests
             }
         }
 
-        static void RecurseCopy(RegistryKey from, RegistryKey to, string changed, int value)
+        static void CopyValues(RegistryKey from, RegistryKey to, string changed, int value)
         {
             foreach (string name in from.GetValueNames())
             {
