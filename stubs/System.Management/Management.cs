@@ -105,7 +105,7 @@ namespace System.Management
     public class ManagementObject : ManagementBaseObject
     {
         readonly ManagementScope scope;
-        readonly string className;
+        protected readonly string className;
 
         internal ManagementObject(ManagementScope scope, string className)
         {
@@ -141,12 +141,9 @@ namespace System.Management
 
     public class ManagementClass : ManagementObject
     {
-        readonly ManagementPath path;
-
         public ManagementClass(ManagementScope scope, ManagementPath path, ObjectGetOptions options) : base(scope, path.Path)
         {
             Scope = scope;
-            this.path = path;
         }
 
         public ManagementScope Scope { get; set; }
@@ -164,7 +161,7 @@ namespace System.Management
         public ManagementObjectCollection GetInstances()
         {
             Scope.Connect();
-            return new ManagementObjectCollection(new List<ManagementObject> { new ManagementObject(Scope, path.Path) });
+            return new ManagementObjectCollection(new List<ManagementObject> { new ManagementObject(Scope, className) });
         }
     }
 
