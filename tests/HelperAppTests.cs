@@ -113,11 +113,14 @@ namespace MyUPSMonitor.Tests
                     Assert.Equal(ServiceRun.EncryptPassword(PowerChuteStandIn.Password), saved.GetValue("Password"));
                 }
 
+                Get<DataGridView>(form, "actionGrid").Rows.Add("svc1", "Service", "4", "15", null, null, "Spooler", "60", null, null);
                 Get<ComboBox>(form, "cbAgentList").Text = "ups-main"; // a new name renames the agent
                 Get<Button>(form, "button1").PerformClick();
+                Assert.DoesNotContain("ups1", Get<ComboBox>(form, "cbAgentList").Items.Cast<string>());
+                Close(form);
                 Assert.Null(Registry.LocalMachine.OpenSubKey(Agents + "ups1"));
                 Assert.Equal(agentDll, Registry.LocalMachine.OpenSubKey(Agents + "ups-main").GetValue("DLLPath"));
-                Close(form);
+                Assert.Equal("Spooler", Registry.LocalMachine.OpenSubKey(Agents + @"ups-main\Actions\svc1").GetValue("Service"));
             }
         }
 

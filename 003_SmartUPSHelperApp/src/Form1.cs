@@ -553,6 +553,7 @@ namespace SmartUPSHelperApp
                 if (!String.Equals(myAPCAgentReg.Name, @"HKEY_LOCAL_MACHINE\SOFTWARE\MyUPSMonitor\Agents\" + myNameStr, StringComparison.OrdinalIgnoreCase))
                 {
                     myAPCAgentReg = RenameSubKey(myAPCAgentReg, myNameStr);
+                    myAgentName = myNameStr;
                 }
 
                 myAPCAgentReg.SetValue("AgentClass", agClass);
@@ -576,6 +577,11 @@ namespace SmartUPSHelperApp
                         myAPCAgentReg.SetValue((string)myRow.Cells[0].Value, (string)myRow.Cells[1].Value);
                     }
 
+                }
+                if (myAgentName == myNameStr && !cbAgentList.Items.Contains(myNameStr))
+                {
+                    fillAgents();
+                    cbAgentList.SelectedIndex = cbAgentList.Items.IndexOf(myNameStr);
                 }
             }
  
