@@ -1,3 +1,4 @@
+using System.Net.Security;
 using Xunit;
 
 namespace MyUPSMonitor.Tests
@@ -28,6 +29,13 @@ namespace MyUPSMonitor.Tests
                 missingServer = server.URLBase;
             }
             Assert.Throws<AgentException>(() => MyUPSAgent.GetMinutesRemaining(missingServer, PowerChuteStandIn.User, PowerChuteStandIn.Password));
+        }
+
+        [Fact]
+        public void AnHttpsServerIsTrustedOnlyWhenItsCertificateChecksOut()
+        {
+            Assert.True(MyUPSAgent.ValidateServerCertificate(null, null, null, SslPolicyErrors.None));
+            Assert.False(MyUPSAgent.ValidateServerCertificate(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
         }
     }
 }

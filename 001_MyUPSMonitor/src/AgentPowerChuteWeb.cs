@@ -39,7 +39,7 @@ namespace MyUPSMonitor
       X509Chain chain,
       SslPolicyErrors sslPolicyErrors)
         {
-            return true;
+            return sslPolicyErrors == SslPolicyErrors.None;
         }
 
         private static String getValue(string key, string myResponse)
@@ -51,7 +51,7 @@ namespace MyUPSMonitor
 
         private static string getWebResponse(string myURLBase, string myUserName, string myPassword)
         {
-            ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateServerCertificate);
+            ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
             // Step 1) Since every session is new, we need to login again and again
             HttpWebRequest myWebRequest = (HttpWebRequest)WebRequest.Create(myURLBase + "/j_security_check");
 
@@ -144,7 +144,7 @@ namespace MyUPSMonitor
             //get runtime
             string temp = getValue("Runtime Remaining", myResponse);
             int myMinutes;
-            if (int.TryParse(temp.Substring(0, temp.IndexOf(" ")), out myMinutes))
+            if (int.TryParse(temp.Split(' ')[0], out myMinutes))
             {
                 return myMinutes;
             }
