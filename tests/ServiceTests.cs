@@ -15,8 +15,12 @@ namespace MyUPSMonitor.Tests
             using (PowerChuteStandIn server = new PowerChuteStandIn("On Battery", 0))
             {
                 // on battery with RefreshOffLine 0 the poll comes again after runtime x TimeFactor x 4 + 2 s;
-                // on line it waits RefreshOnLine minutes
-                ServiceRun.NewAgent("ups1", server, 1, 1, 0).Close();
+                // on line it waits RefreshOnLine minutes, also with no TimeFactor stored
+                using (var agent = ServiceRun.NewAgent("ups1", server, 1, 1, 0))
+                {
+                    agent.DeleteValue("TimeFactor");
+                    agent.Flush();
+                }
                 using (ServiceRun service = new ServiceRun())
                 {
                     ServiceRun.WaitFor(() => service.Count("ups1 UPS checked, running on Battery runtime remainig: 0") > 0, 20);
@@ -43,7 +47,7 @@ namespace MyUPSMonitor.Tests
         [Fact]
         public void WakesAStoppedHostByWakeOnLanWhenBackOnLine()
         {
-            using (UdpClient wakeListener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 9)))
+            using (UdpClient wakeListener = new UdpClient(new IPEndPoint(IPAddress.Any, 9)))
             using (PowerChuteStandIn server = new PowerChuteStandIn("On Line", 30))
             {
                 Task<UdpReceiveResult> packet = wakeListener.ReceiveAsync();
@@ -51,7 +55,7 @@ namespace MyUPSMonitor.Tests
                 {
                     ServiceRun.NewAction(agent, "linux1", ("Type", "Unix-Linux"), ("Down", 5), ("Up", 20), ("TimeOut", 30),
                         ("HostName", "localhost"), ("UserID", TestSettings.SshUser), ("Password", TestSettings.SshPassword),
-                        ("State", "127.0.0.1/255.255.255.255/52:54:00:AB:CD:EF"));
+                        ("State", "127.0.0.1/255.0.0.0/52:54:00:AB:CD:EF")); // sent to the broadcast address 127.255.255.255
                 }
                 using (ServiceRun service = new ServiceRun())
                 {

@@ -60,18 +60,25 @@ namespace MyUPSMonitor.Tests
         }
 
         [Fact]
-        public void AWindowsHostThatCannotBeReachedIsLogged()
+        public void AHostOrServiceThatCannotBeReachedIsLogged()
         {
+            NewWindowsHost("localhost", "Spooler");
             using (PowerChuteStandIn server = new PowerChuteStandIn("On Battery", 4))
             {
                 using (var agent = ServiceRun.NewAgent("ups1", server, 1, 1, 1))
                 {
                     ServiceRun.NewAction(agent, "win1", ("Type", "Windows"), ("Down", 5), ("Up", 20), ("TimeOut", 30),
                         ("HostName", Environment.MachineName), ("UserID", "administrator"), ("Password", "secret"));
+                    ServiceRun.NewAction(agent, "win2", ("Type", "Windows"), ("Down", 5), ("Up", 20), ("TimeOut", 30),
+                        ("HostName", "no-such-host.invalid"), ("UserID", "administrator"), ("Password", "secret"));
+                    ServiceRun.NewAction(agent, "svc1", ("Type", "Service"), ("Down", 5), ("Up", 20), ("TimeOut", 30), ("Service", "NoSuchService"));
                 }
                 using (ServiceRun service = new ServiceRun())
                 {
                     ServiceRun.WaitFor(() => service.Count("win1: Can not communicate with the target.") == 1, 30);
+                    ServiceRun.WaitFor(() => service.Count("win2: Can not communicate with the target.") == 1, 30);
+                    ServiceRun.WaitFor(() => ServiceRun.StoredValue(Action + "svc1", "State") == "", 30);
+                    Assert.Equal(1, service.Count("svc1: Can not query service NoSuchService on host localhost."));
                     Assert.True(service.Running);
                 }
             }

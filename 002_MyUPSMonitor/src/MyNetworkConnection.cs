@@ -150,8 +150,8 @@ namespace MyUPSMonitor
         /// <param name="password">Network user password</param>
         public MyNetworkConnection(string networkName, string userName, string password)
         {
-            // _netName is set before connecting because a finalizer still runs when a constructor
-            // throws, and it cancels by this name.
+            // A finalizer still runs when a constructor throws; a failed connect suppresses it, so it
+            // does not cancel a connection by this name that this object never made.
             _netName = networkName;
             NETRESOURCE nr = new NETRESOURCE();
             nr.dwScope = ResourceScope.RESOURCE_GLOBALNET;
@@ -166,6 +166,7 @@ namespace MyUPSMonitor
             if (result != 0)
             {
                 // A non-zero result is a Win32 error code, kept in the exception's HResult.
+                GC.SuppressFinalize(this);
                 throw new System.IO.IOException("Connection Error!", result);
             }
         }

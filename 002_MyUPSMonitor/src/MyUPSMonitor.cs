@@ -363,7 +363,7 @@ namespace MyUPSMonitor
                 try
                 {
                     myDLLPath = ((string)myUPSReg.GetValue("DLLPath"));
-                    myTimeFactor = ((uint)(int)myUPSReg.GetValue("TimeFactor"));
+                    myTimeFactor = ((uint)(int)myUPSReg.GetValue("TimeFactor", 1000));
                     OnLine = (int)myUPSReg.GetValue("RefreshOnLine");
                     OffLine = (int)myUPSReg.GetValue("RefreshOffLine");
                 }
@@ -527,7 +527,19 @@ namespace MyUPSMonitor
             RegistryKey actionKey = actionsKey.OpenSubKey(thisActionName, true);
 
             // get host info and wmi scope
-            IPHostEntry thishostEntry = Dns.GetHostEntry(thisHostName);
+            IPHostEntry thishostEntry;
+            try
+            {
+                thishostEntry = Dns.GetHostEntry(thisHostName);
+            }
+            catch (Exception ex)
+            {
+                EventLog.WriteEntry(thisActionName + ": Can not communicate with the target.\r\n" + ex.Message, EventLogEntryType.Error, 91);
+                mxActionThreads.WaitOne();
+                myActionThreads.Remove(thisAgent + ":" + thisActionName + "_Down");
+                mxActionThreads.ReleaseMutex();
+                return;
+            }
 
             // Prepare Management connection options
             ConnectionOptions managementConnectionOptions = new ConnectionOptions();
@@ -693,8 +705,8 @@ namespace MyUPSMonitor
 
                 // connect and send magic packet
                 UdpClient myClient = new UdpClient();
-                myClient.Connect(new IPEndPoint(new IPAddress(thisBroadCast), 9));
                 myClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
+                myClient.Connect(new IPEndPoint(new IPAddress(thisBroadCast), 9));
 
                 // WOL Packet
                 int thisByte = 0;
@@ -720,6 +732,7 @@ namespace MyUPSMonitor
                 EventLog.WriteEntry(thisActionName + ": Starting target.\r\n", EventLogEntryType.Information, 3);
 
                 myClient.Send(magicWOL, 1024);
+                myClient.Close();
                 #endregion
 
                 #region start monitor for state
@@ -883,6 +896,12 @@ namespace MyUPSMonitor
                                 actionKey.SetValue("State", newState);
                                 myState = newState;
                             }
+                            else if (timeOutTime.AddSeconds(thisTimeOut) < DateTime.UtcNow) // timed out but computer still up, end monitor
+                            {
+                                EventLog.WriteEntry(thisActionName + ": Target timed out stopping.\r\n", EventLogEntryType.Information, 5);
+                                actionKey.SetValue("State", newState);
+                                myState = newState;
+                            }
                             else
                             {
                                 EventLog.WriteEntry(thisActionName + ": Target is still stopping.\r\n", EventLogEntryType.Information, 5);
@@ -893,7 +912,13 @@ namespace MyUPSMonitor
                     }
                     else
                     {
-                        if (thisDirection == "Up")
+                        if (thisDirection == "Up" && timeOutTime.AddSeconds(thisTimeOut) < DateTime.UtcNow) // still down and time out, exit monitoring
+                        {
+                            EventLog.WriteEntry(thisActionName + ": Target timed out starting.\r\n", EventLogEntryType.Information, 5);
+                            actionKey.SetValue("State", newState);
+                            myState = newState;
+                        }
+                        else if (thisDirection == "Up")
                         {
                             EventLog.WriteEntry(thisActionName + ": Target is still starting.\r\n", EventLogEntryType.Information, 5);
                             Thread.Sleep(2048);
@@ -1005,6 +1030,10 @@ namespace MyUPSMonitor
                             Thread.Sleep(1117); // sleep by some prime number...
                         }
                     }
+                    if (myServiceState == "x")
+                    {
+                        throw new Exception("Service not found.");
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -1052,7 +1081,19 @@ namespace MyUPSMonitor
                 thisHostName = "localhost";
             }
 
-            IPHostEntry thishostEntry = Dns.GetHostEntry(thisHostName);
+            IPHostEntry thishostEntry;
+            try
+            {
+                thishostEntry = Dns.GetHostEntry(thisHostName);
+            }
+            catch (Exception ex)
+            {
+                EventLog.WriteEntry(thisActionName + ": Can not stop service " + thisServiceName + " on host " + thisHostName + ".\r\n" + ex.Message, EventLogEntryType.Error, 82);
+                mxActionThreads.WaitOne();
+                myActionThreads.Remove(thisAgent + ":" + thisActionName + "_Down");
+                mxActionThreads.ReleaseMutex();
+                return;
+            }
 
             ConnectionOptions connectionOptions;
 
@@ -1242,7 +1283,7 @@ namespace MyUPSMonitor
                     HostName = thisHostName,
                     UserName = thisUID,
                     Password = thisPWD,
-                    GiveUpSecurityAndAcceptAnySshHostKey = true
+                    SshHostKeyPolicy = WinSCP.SshHostKeyPolicy.AcceptNew
                 };
 
                 using (WinSCP.Session session = new WinSCP.Session())
@@ -1292,7 +1333,19 @@ namespace MyUPSMonitor
             RegistryKey actionKey = actionsKey.OpenSubKey(thisActionName, true);
 
             // get host info
-            IPHostEntry thishostEntry = Dns.GetHostEntry(thisHostName);
+            IPHostEntry thishostEntry;
+            try
+            {
+                thishostEntry = Dns.GetHostEntry(thisHostName);
+            }
+            catch (Exception ex)
+            {
+                EventLog.WriteEntry("Error executing SSH command on " + thisHostName + ".\r\n" + ex.Message, EventLogEntryType.Error, 53);
+                mxActionThreads.WaitOne();
+                myActionThreads.Remove(thisAgent + ":" + thisActionName + "_Down");
+                mxActionThreads.ReleaseMutex();
+                return;
+            }
 
             // check if host is alive and get needed information
             string sshCommand = "ifconfig | grep " + thishostEntry.AddressList[0].ToString() +" -B 1|grep -Eo '[0-9a-fA-F]{1,2}[:-][0-9a-fA-F]{1,2}[:-][0-9a-fA-F]{1,2}[:-][0-9a-fA-F]{1,2}[:-][0-9a-fA-F]{1,2}[:-][0-9a-fA-F]{1,2}'";
@@ -1525,6 +1578,7 @@ namespace MyUPSMonitor
                     catch (Exception ex)
                     {
                         EventLog.WriteEntry(myAgentName + " Error stopping remote service: \"" + serviceName + "\" on " + hostName + "\r\n\r\n Exception:\r\n" + ex.Message , EventLogEntryType.Error, 12);
+                        myConnection.Dispose();
                         return false;
                     }
                 }
@@ -1839,8 +1893,8 @@ namespace MyUPSMonitor
 
             // start the client computer			
             UdpClient myClient = new UdpClient();
+            myClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
             myClient.Connect(new IPAddress(0xffffffffL), 65534);
-            myClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 0);
 
             // WOL Packet
             int thisByte=0;

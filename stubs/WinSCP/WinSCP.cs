@@ -1,7 +1,10 @@
 // Replacement for WinSCP's .NET assembly (WinSCPnet.dll), which NuGet does not serve and which drives
 // WinSCP.exe, a Windows program. Only the members that MyUPSMonitor's executeSSH uses are here; the
 // work is done for real over SSH by NuGet's SSH.NET: password login on port 22, one command per call.
+// A host's key is kept in the user's registry (Software\WinSCP\SshHostKeys) when AcceptNew first meets
+// it; a key that differs from the kept one is refused.
 using System;
+using Microsoft.Win32;
 using Renci.SshNet;
 
 namespace WinSCP
@@ -12,13 +15,19 @@ namespace WinSCP
         Scp
     }
 
+    public enum SshHostKeyPolicy
+    {
+        Check,
+        AcceptNew
+    }
+
     public sealed class SessionOptions
     {
         public Protocol Protocol { get; set; }
         public string HostName { get; set; }
         public string UserName { get; set; }
         public string Password { get; set; }
-        public bool GiveUpSecurityAndAcceptAnySshHostKey { get; set; }
+        public SshHostKeyPolicy SshHostKeyPolicy { get; set; }
     }
 
     public sealed class CommandExecutionResult
@@ -35,12 +44,33 @@ namespace WinSCP
         public void Open(SessionOptions sessionOptions)
         {
             client = new SshClient(sessionOptions.HostName, 22, sessionOptions.UserName, sessionOptions.Password);
-            if (!sessionOptions.GiveUpSecurityAndAcceptAnySshHostKey)
-            {
-                // WinSCP refuses a host key it was not given; this replacement keeps no list of known keys.
-                client.HostKeyReceived += (sender, e) => e.CanTrust = false;
-            }
+            client.HostKeyReceived += (sender, e) => e.CanTrust = TrustHostKey(sessionOptions, e.HostKeyName + " " + e.FingerPrintSHA256);
             client.Connect();
+        }
+
+        // one key for all sessions of the process: under Mono, closing a key breaks other threads' open
+        // objects for the same key
+        private static readonly object knownKeysLock = new object();
+        private static RegistryKey knownKeys;
+
+        private static bool TrustHostKey(SessionOptions sessionOptions, string hostKey)
+        {
+            lock (knownKeysLock)
+            {
+                if (knownKeys == null)
+                {
+                    knownKeys = Registry.CurrentUser.CreateSubKey(@"Software\WinSCP\SshHostKeys");
+                }
+                string host = sessionOptions.HostName + ":22";
+                string knownKey = (string)knownKeys.GetValue(host);
+                if (knownKey == null && sessionOptions.SshHostKeyPolicy == SshHostKeyPolicy.AcceptNew)
+                {
+                    knownKeys.SetValue(host, hostKey);
+                    knownKeys.Flush();
+                    return true;
+                }
+                return hostKey == knownKey;
+            }
         }
 
         public CommandExecutionResult ExecuteCommand(string command)
