@@ -92,6 +92,7 @@ namespace MyUPSMonitor.Tests
         public void GetStateAndSaveShowsTheUPSAndStoresTheAgentAsTheServiceReadsIt()
         {
             using (PowerChuteStandIn server = new PowerChuteStandIn("On Battery", 7))
+            using (PowerChuteStandIn moved = new PowerChuteStandIn("On Battery", 7))
             {
                 ServiceRun.NewAgent("ups1", server, 1, 1, 1).Close();
                 Form1 form = Open();
@@ -113,6 +114,11 @@ namespace MyUPSMonitor.Tests
                     Assert.Equal(ServiceRun.EncryptPassword(PowerChuteStandIn.Password), saved.GetValue("Password"));
                 }
 
+                // the UPS's web server moved: its new address is typed into the status function's parameters
+                Get<DataGridView>(form, "dgvfgs").Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "URLBase").Cells[1].Value = moved.URLBase;
+                Get<Button>(form, "button1").PerformClick();
+                Assert.Equal(moved.URLBase, Registry.LocalMachine.OpenSubKey(Agents + "ups1").GetValue("URLBase"));
+
                 Get<DataGridView>(form, "actionGrid").Rows.Add("svc1", "Service", "4", "15", null, null, "Spooler", "60", null, null);
                 Get<ComboBox>(form, "cbAgentList").Text = "ups-main"; // a new name renames the agent
                 Get<Button>(form, "button1").PerformClick();
@@ -120,6 +126,7 @@ namespace MyUPSMonitor.Tests
                 Close(form);
                 Assert.Null(Registry.LocalMachine.OpenSubKey(Agents + "ups1"));
                 Assert.Equal(agentDll, Registry.LocalMachine.OpenSubKey(Agents + "ups-main").GetValue("DLLPath"));
+                Assert.Equal(moved.URLBase, Registry.LocalMachine.OpenSubKey(Agents + "ups-main").GetValue("URLBase"));
                 Assert.Equal("Spooler", Registry.LocalMachine.OpenSubKey(Agents + @"ups-main\Actions\svc1").GetValue("Service"));
             }
         }
@@ -177,7 +184,14 @@ namespace MyUPSMonitor.Tests
                 Get<DataGridView>(form, "actionGrid").Rows.Add("linux1", "Unix-Linux", "5", "20", null, "localhost", null, "30", "upstest", "host-pw");
                 Pick(form, "cbAgentList", "ups2");
                 Get<DataGridView>(form, "actionGrid").Rows.Add("svc1", "Service", "4", "15", null, null, "Spooler", "60", null, null);
+                Get<DataGridView>(form, "actionGrid").Rows.Add("spare", null, null, null, null, null, null, null, null, null);
+                Pick(form, "cbAgentList", "ups1");
+                Assert.NotNull(Registry.LocalMachine.OpenSubKey(Agents + @"ups2\Actions\spare")); // stored with no Type, Down or Up
+                Pick(form, "cbAgentList", "ups2");
+                DataGridView actions = Get<DataGridView>(form, "actionGrid");
+                actions.Rows.Remove(actions.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "spare"));
                 Close(form);
+                Assert.Null(Registry.LocalMachine.OpenSubKey(Agents + @"ups2\Actions\spare")); // a removed row's action is deleted
 
                 using (RegistryKey linux = Registry.LocalMachine.OpenSubKey(Agents + @"ups1\Actions\linux1"))
                 {

@@ -278,14 +278,15 @@ namespace SmartUPSHelperApp
                 actionGrid.Rows.Add(new object[] { 
                         actName,
                         (string)actValue.GetValue("Type"),
-                        (int)actValue.GetValue("Down"),
-                        (int)actValue.GetValue("Up"),
+                        actValue.GetValue("Down"),
+                        actValue.GetValue("Up"),
                         (string)actValue.GetValue("State"),
                         (string)(actValue.GetValue("HostName")),
                         (string)(actValue.GetValue("Service")),
                         (actValue.GetValue("TimeOut")),
                         (string)(actValue.GetValue("UserID")),
                         decryptPassword((byte[])actValue.GetValue("Password"))});
+                actValue.Close();
             }
         }
         private void saveActionGrid(String myAgentName)
@@ -301,6 +302,15 @@ namespace SmartUPSHelperApp
 
                 int prIntValue;
 
+                // an action whose row was removed from the grid is deleted
+                foreach (string myAct in actionKey.GetSubKeyNames())
+                {
+                    if (!actionGrid.Rows.Cast<DataGridViewRow>().Any(myRow => String.Equals((string)myRow.Cells[0].Value, myAct, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        actionKey.DeleteSubKeyTree(myAct);
+                    }
+                }
+
 
                 foreach(DataGridViewRow myRow in actionGrid.Rows)
                 {
@@ -310,7 +320,10 @@ namespace SmartUPSHelperApp
                             (string)myRow.Cells[0].Value, 
                             RegistryKeyPermissionCheck.ReadWriteSubTree);
 
-                        actValue.SetValue("Type", (string)myRow.Cells[1].Value);
+                        if (!String.IsNullOrEmpty((string)myRow.Cells[1].Value))
+                        {
+                            actValue.SetValue("Type", (string)myRow.Cells[1].Value);
+                        }
                         if (myRow.Cells[2].Value != null)
                         {
                             if (int.TryParse(myRow.Cells[2].Value.ToString(), out prIntValue))
@@ -348,6 +361,7 @@ namespace SmartUPSHelperApp
                         {
                             actValue.SetValue("Password", encryptPassword((string)myRow.Cells[9].Value));
                         }
+                        actValue.Close();
                     }
                 }
             }
@@ -548,6 +562,9 @@ namespace SmartUPSHelperApp
 
             if (tmpGetValue)
             {
+                // the status and on-battery functions' grids add the parameters changed in them
+                List<DataGridViewRow> myParamRows = dgvfgmr.Rows.Cast<DataGridViewRow>().Concat(dgvfgs.Rows.Cast<DataGridViewRow>().Concat(dgvfiob.Rows.Cast<DataGridViewRow>())
+                    .Where(myRow => !Equals(myRow.Cells[1].Value ?? "", (string)myRow.Cells[0].Value == "Password" ? decryptPassword((byte[])myAPCAgentReg.GetValue("Password")) : myAPCAgentReg.GetValue((string)myRow.Cells[0].Value) ?? ""))).ToList();
 
 
                 if (!String.Equals(myAPCAgentReg.Name, @"HKEY_LOCAL_MACHINE\SOFTWARE\MyUPSMonitor\Agents\" + myNameStr, StringComparison.OrdinalIgnoreCase))
@@ -565,7 +582,7 @@ namespace SmartUPSHelperApp
                 myAPCAgentReg.SetValue("RefreshOnLine", refreshOnLine, RegistryValueKind.DWord);
                 myAPCAgentReg.SetValue("RefreshOffLine", refreshOffLine, RegistryValueKind.DWord);
 
-                foreach (DataGridViewRow myRow in dgvfgmr.Rows)
+                foreach (DataGridViewRow myRow in myParamRows)
                 {
                     if ((string)myRow.Cells[0].Value == "Password")
                         {
@@ -578,6 +595,7 @@ namespace SmartUPSHelperApp
                     }
 
                 }
+                cbClass_SelectedIndexChanged(sender, e); // the grids show the saved parameters again
                 if (myAgentName == myNameStr && !cbAgentList.Items.Contains(myNameStr))
                 {
                     fillAgents();
@@ -736,6 +754,9 @@ namespace SmartUPSHelperApp
 
             if (tmpGetValue)
             {
+                // the status and on-battery functions' grids add the parameters changed in them
+                List<DataGridViewRow> myParamRows = dgvfgmr.Rows.Cast<DataGridViewRow>().Concat(dgvfgs.Rows.Cast<DataGridViewRow>().Concat(dgvfiob.Rows.Cast<DataGridViewRow>())
+                    .Where(myRow => !Equals(myRow.Cells[1].Value ?? "", (string)myRow.Cells[0].Value == "Password" ? decryptPassword((byte[])myAPCAgentReg.GetValue("Password")) : myAPCAgentReg.GetValue((string)myRow.Cells[0].Value) ?? ""))).ToList();
                 if (myAPCAgentReg.Name != @"HKEY_LOCAL_MACHINE\SOFTWARE\MyUPSMonitor\Agents\" + myNameStr)
                 {
                     myAPCAgentReg = myRemoteRootKey.CreateSubKey(@"SOFTWARE\MyUPSMonitor\Agents\" + myNameStr);
@@ -750,7 +771,7 @@ namespace SmartUPSHelperApp
                 myAPCAgentReg.SetValue("RefreshOnLine", refreshOnLine, RegistryValueKind.DWord);
                 myAPCAgentReg.SetValue("RefreshOffLine", refreshOffLine, RegistryValueKind.DWord);
 
-                foreach (DataGridViewRow myRow in dgvfgmr.Rows)
+                foreach (DataGridViewRow myRow in myParamRows)
                 {
                     if ((string)myRow.Cells[0].Value == "Password")
                     {
@@ -797,7 +818,7 @@ namespace SmartUPSHelperApp
             catch (Exception ex)
             {
                 MessageBox.Show("Error occured connecting to \"" + cbServers.Text + "\"" + ": " + "\r\n" + ex.Message, "Error", MessageBoxButtons.OK);
-                updateAgent = true;
+                updateAgent = false;
                 cbServers.Text = actServer.ToLower();
                 updateAgent = true;
             }
