@@ -470,6 +470,15 @@ namespace SmartUPSHelperApp
             return returnValue;
         }
 
+        /// <summary>
+        /// The remaining function's parameters, then those changed in the status and on-battery functions' grids
+        /// </summary>
+        private List<DataGridViewRow> getParamRowsToSave()
+        {
+            return dgvfgmr.Rows.Cast<DataGridViewRow>().Concat(dgvfgs.Rows.Cast<DataGridViewRow>().Concat(dgvfiob.Rows.Cast<DataGridViewRow>())
+                .Where(myRow => !Equals(myRow.Cells[1].Value ?? "", (string)myRow.Cells[0].Value == "Password" ? decryptPassword((byte[])myAPCAgentReg.GetValue("Password")) : myAPCAgentReg.GetValue((string)myRow.Cells[0].Value) ?? ""))).ToList();
+        }
+
         private void button1_Click(object sender, EventArgs e)
         {
             bool tmpGetValue = true;
@@ -562,9 +571,7 @@ namespace SmartUPSHelperApp
 
             if (tmpGetValue)
             {
-                // the status and on-battery functions' grids add the parameters changed in them
-                List<DataGridViewRow> myParamRows = dgvfgmr.Rows.Cast<DataGridViewRow>().Concat(dgvfgs.Rows.Cast<DataGridViewRow>().Concat(dgvfiob.Rows.Cast<DataGridViewRow>())
-                    .Where(myRow => !Equals(myRow.Cells[1].Value ?? "", (string)myRow.Cells[0].Value == "Password" ? decryptPassword((byte[])myAPCAgentReg.GetValue("Password")) : myAPCAgentReg.GetValue((string)myRow.Cells[0].Value) ?? ""))).ToList();
+                List<DataGridViewRow> myParamRows = getParamRowsToSave();
 
 
                 if (!String.Equals(myAPCAgentReg.Name, @"HKEY_LOCAL_MACHINE\SOFTWARE\MyUPSMonitor\Agents\" + myNameStr, StringComparison.OrdinalIgnoreCase))
@@ -754,9 +761,7 @@ namespace SmartUPSHelperApp
 
             if (tmpGetValue)
             {
-                // the status and on-battery functions' grids add the parameters changed in them
-                List<DataGridViewRow> myParamRows = dgvfgmr.Rows.Cast<DataGridViewRow>().Concat(dgvfgs.Rows.Cast<DataGridViewRow>().Concat(dgvfiob.Rows.Cast<DataGridViewRow>())
-                    .Where(myRow => !Equals(myRow.Cells[1].Value ?? "", (string)myRow.Cells[0].Value == "Password" ? decryptPassword((byte[])myAPCAgentReg.GetValue("Password")) : myAPCAgentReg.GetValue((string)myRow.Cells[0].Value) ?? ""))).ToList();
+                List<DataGridViewRow> myParamRows = getParamRowsToSave();
                 if (myAPCAgentReg.Name != @"HKEY_LOCAL_MACHINE\SOFTWARE\MyUPSMonitor\Agents\" + myNameStr)
                 {
                     myAPCAgentReg = myRemoteRootKey.CreateSubKey(@"SOFTWARE\MyUPSMonitor\Agents\" + myNameStr);
