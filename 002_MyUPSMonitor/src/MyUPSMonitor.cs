@@ -32,8 +32,6 @@ namespace MyUPSMonitor
         private string decryptPassword(byte[] encoded)
         {
             string myS1, myS2;
-            byte myS4;
-            char myS3;
 
             if (encoded == null) //successful decode requires something to work with
             {
@@ -43,28 +41,24 @@ namespace MyUPSMonitor
             myS1 = "";
             myS2 = "";
 
-            foreach (byte myS4_loopVariable in encoded)
+            foreach (byte myS4 in encoded)
             {
-                myS4 = myS4_loopVariable;
-                foreach (char myS3_loopVariable in Encoding.ASCII.GetChars(new[] { (byte)(255 - myS4) }))
+                foreach (char myS3 in Encoding.ASCII.GetChars(new[] { (byte)(255 - myS4) }))
                 {
-                    myS3 = myS3_loopVariable;
                     myS2 = myS2 + myS3;
                 }
             }
 
-            foreach (char myS3_loopVariable in Encoding.ASCII.GetChars(Convert.FromBase64String(myS2)))
+            foreach (char myS3 in Encoding.ASCII.GetChars(Convert.FromBase64String(myS2)))
             {
-                myS3 = myS3_loopVariable;
                 myS1 = myS1 + myS3.ToString();
             }
             myS2 = "";
-            for (int i = 0, loopTo = myS1.Length - 1; i <= loopTo; i += 5)
-                myS2 = myS2 + (char)(ushort)Math.Sqrt(uint.Parse(myS1.Substring(i, 5)));
+            for (int i = 0; i < myS1.Length; i += 5)
+                myS2 = myS2 + (char)Math.Sqrt(uint.Parse(myS1.Substring(i, 5)));
             myS1 = "";
-            foreach (char myS3_loopVariable in Encoding.Unicode.GetChars(Convert.FromBase64String(myS2)))
+            foreach (char myS3 in Encoding.Unicode.GetChars(Convert.FromBase64String(myS2)))
             {
-                myS3 = myS3_loopVariable;
                 myS1 = myS1 + myS3.ToString();
             }
             return myS1;
@@ -485,7 +479,7 @@ namespace MyUPSMonitor
                             }
                             else
                             {
-                                Thread.Sleep((int)(OnLine * 60 * 1000));
+                                Thread.Sleep(OnLine * 60 * 1000);
                             }
                         }
                         else
@@ -496,7 +490,7 @@ namespace MyUPSMonitor
                             }
                             else
                             {
-                                Thread.Sleep((int)(OffLine * 60 * 1000));
+                                Thread.Sleep(OffLine * 60 * 1000);
                             }
                         }
                     }
@@ -549,15 +543,14 @@ namespace MyUPSMonitor
             managementConnectionOptions.Authentication = AuthenticationLevel.PacketPrivacy;
             managementConnectionOptions.EnablePrivileges = true;
 
-            ConnectionOptions connectionOptions = managementConnectionOptions;
-            ManagementScope managementScope = new ManagementScope(@"\\" + thishostEntry.HostName + @"\root\cimv2", connectionOptions);
+            ManagementScope managementScope = new ManagementScope(@"\\" + thishostEntry.HostName + @"\root\cimv2", managementConnectionOptions);
 
             SelectQuery selectQuery = new SelectQuery("select * from win32_networkadapterconfiguration");
 
-            string mACAddress;
+            string macAddress;
             string mySubNet;
 
-            mACAddress = "";
+            macAddress = "";
             mySubNet = "";
             try
             {
@@ -571,9 +564,9 @@ namespace MyUPSMonitor
 
                     if (thisClientIPs != null)
                     {
-                        for (int i = 0, loopTo = thisClientIPs.Length - 1; i <= loopTo; i++)
+                        for (int i = 0; i < thisClientIPs.Length; i++)
                         {
-                            if ((thisClientIPs[i] ?? "") == (thishostEntry.AddressList[0].ToString() ?? ""))
+                            if (thisClientIPs[i] == thishostEntry.AddressList[0].ToString())
                             {
                                 foundit = true;
                                 mySubNet = thisClientSubNets[i];
@@ -583,17 +576,17 @@ namespace MyUPSMonitor
 
                     if (foundit)
                     {
-                        mACAddress = (string)oReturn.GetPropertyValue("MACAddress");
+                        macAddress = (string)oReturn.GetPropertyValue("MACAddress");
                     }
                 }
             }
             catch (Exception ex)
             {
                 EventLog.WriteEntry(thisActionName + ": Can not communicate with the target.\r\n" + ex.Message, EventLogEntryType.Error, 91);
-                mACAddress = "Error";
+                macAddress = "Error";
             }
 
-            if (string.IsNullOrEmpty(mACAddress))
+            if (string.IsNullOrEmpty(macAddress))
             {
                 EventLog.WriteEntry(thisActionName + ": Can not find the MACAddress.", EventLogEntryType.Error, 90);
                 mxActionThreads.WaitOne();
@@ -602,9 +595,9 @@ namespace MyUPSMonitor
                 return;
             }
 
-            if (mACAddress != "Error") // continue with shutdown
+            if (macAddress != "Error") // continue with shutdown
             {
-                myState = thishostEntry.AddressList[0].ToString() + "/" + mySubNet + "/" + mACAddress;
+                myState = thishostEntry.AddressList[0].ToString() + "/" + mySubNet + "/" + macAddress;
                 try
                 {
                     ManagementClass mc = new ManagementClass(managementScope, new ManagementPath("Win32_OperatingSystem"), null);
@@ -827,8 +820,7 @@ namespace MyUPSMonitor
                     managementConnectionOptions.Authentication = AuthenticationLevel.PacketPrivacy;
                     managementConnectionOptions.EnablePrivileges = true;
 
-                    ConnectionOptions connectionOptions = managementConnectionOptions;
-                    ManagementScope managementScope = new ManagementScope(@"\\" + thishostEntry.HostName + @"\root\cimv2", connectionOptions);
+                    ManagementScope managementScope = new ManagementScope(@"\\" + thishostEntry.HostName + @"\root\cimv2", managementConnectionOptions);
                     try
                     {
                         // a winmanagement test will error if system is down
@@ -1461,7 +1453,7 @@ namespace MyUPSMonitor
                 string[] myUPSAgents;
                 myUPSAgents = myUPSMonitor.GetSubKeyNames();
 
-                for (int n = 0, loopTo = myUPSAgents.Length - 1; n <= loopTo; n++)
+                for (int n = 0; n < myUPSAgents.Length; n++)
                 {
                     // parse the sub-registry folders
                     string thisAgentName;
@@ -1505,7 +1497,7 @@ namespace MyUPSMonitor
             string[] myUPSAgents;
             myUPSAgents = myUPSMonitor.GetSubKeyNames();
 
-            for (int n = 0, loopTo = myUPSAgents.Length - 1; n <= loopTo; n++)
+            for (int n = 0; n < myUPSAgents.Length; n++)
             {
                 // parse the sub-registry folders
                 string thisAgentName;
@@ -1546,12 +1538,11 @@ namespace MyUPSMonitor
                 }
                 else
                 {
-                    string myOriginalIdentity = userName;
                     bool myNetworkConnectionOk = false;
                     MyNetworkConnection myConnection;
                     try
                     {
-                        myConnection = new MyNetworkConnection(hostName, myOriginalIdentity, password);
+                        myConnection = new MyNetworkConnection(hostName, userName, password);
                         myNetworkConnectionOk = true;
                     }
                     catch (Exception ex)
@@ -1675,13 +1666,12 @@ namespace MyUPSMonitor
                 }
                 else
                 {
-                    string myOriginalIdentity = userName;
                     bool myNetworkConnectionOk = false;
                     MyNetworkConnection myConnection;
 
                     try
                     {
-                        myConnection = new MyNetworkConnection(hostName, myOriginalIdentity, password);
+                        myConnection = new MyNetworkConnection(hostName, userName, password);
                         myNetworkConnectionOk = true;
                     }
                     catch (Exception ex)
@@ -1850,12 +1840,11 @@ namespace MyUPSMonitor
                 }
                 else
                 {
-                    string myOriginalIdentity = userName;
                     bool myNetworkConnectionOk = false;
 
                     try
                     {
-                        MyNetworkConnection myConnection = new MyNetworkConnection(hostName, myOriginalIdentity, password);
+                        MyNetworkConnection myConnection = new MyNetworkConnection(hostName, userName, password);
                         myNetworkConnectionOk = true;
                     }
                     catch (Exception ex)
@@ -1886,10 +1875,10 @@ namespace MyUPSMonitor
         /// <summary>
         /// Sends a wake on lan packet over a LAN to start a computer
         /// </summary>
-        /// <param name="mACAddress">the mac address of the computer to be started</param>
-        private bool actionStartSystem(string myAgentName, string mACAddress)
+        /// <param name="macAddress">the mac address of the computer to be started</param>
+        private bool actionStartSystem(string myAgentName, string macAddress)
         {
-            string cleanMAC = new Regex("[^0-9a-f]").Replace(mACAddress.ToLower(), "");
+            string cleanMAC = new Regex("[^0-9a-f]").Replace(macAddress.ToLower(), "");
 
             // start the client computer			
             UdpClient myClient = new UdpClient();
@@ -1898,7 +1887,7 @@ namespace MyUPSMonitor
 
             // WOL Packet
             int thisByte=0;
-            byte[] magicWOL=new byte[(1024-1)+1];
+            byte[] magicWOL=new byte[1024];
 
             for (int b = 0; b <= 5; b++)
             {
@@ -1917,9 +1906,9 @@ namespace MyUPSMonitor
             }
 
             // send packet
-            EventLog.WriteEntry(myAgentName + " Starting remote system with MAC: " + mACAddress + " (" + cleanMAC + ").", EventLogEntryType.Information, 3);
+            EventLog.WriteEntry(myAgentName + " Starting remote system with MAC: " + macAddress + " (" + cleanMAC + ").", EventLogEntryType.Information, 3);
             
-             int result = myClient.Send(magicWOL, 1024);
+             myClient.Send(magicWOL, 1024);
 
             return true;
         }
