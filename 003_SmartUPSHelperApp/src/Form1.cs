@@ -113,8 +113,8 @@ namespace SmartUPSHelperApp
                 {
                     tbDLL.Text = (string)myAPCAgentReg.GetValue("DLLPath");
                     tbAgantFactor.Text = ((double)(Int32)(myAPCAgentReg.GetValue("TimeFactor"))/1000).ToString("#,##0.000");
-                    nurfon.Value=(decimal)(int)myAPCAgentReg.GetValue("RefreshOnLine");
-                    nurof.Value=(decimal)(int)myAPCAgentReg.GetValue("RefreshOffLine");
+                    nurfon.Value=(int)myAPCAgentReg.GetValue("RefreshOnLine");
+                    nurof.Value=(int)myAPCAgentReg.GetValue("RefreshOffLine");
 
                 }
                 catch { };
@@ -266,12 +266,10 @@ namespace SmartUPSHelperApp
 
             actionGrid.Rows.Clear();
 
-            String actName;
             RegistryKey actValue;
 
-            foreach(string myAct in actionKey.GetSubKeyNames())
+            foreach(string actName in actionKey.GetSubKeyNames())
             {
-                actName = myAct;
                 actValue = actionKey.OpenSubKey(actName);
 
 
